@@ -13,10 +13,10 @@ namespace GaldaLia
         /// </summary>
         readonly Action<int> setProgressFunc;
         /// <summary>
-        /// Used with integer division in the progress report: after the 29 rights applied below,
-        /// the last report is 29 * 100 / 30 = 96.
+        /// Used with integer division in the progress report: must equal the 29 rights applied
+        /// below, so that the last report is 29 * 100 / 29 = 100.
         /// </summary>
-        private const int NumSteps = 30;
+        private const int NumSteps = 29;
         private int currentStep;
         
 

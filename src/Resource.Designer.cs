@@ -69,6 +69,19 @@ namespace GaldaLia {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The GARTEVO Operating System Hardening Tool will now change the local security policy of this machine: User Account Control and device settings, administrative templates, password and account lockout policy and user rights.
+        ///
+        ///A reboot is required afterwards to activate the new settings.
+        ///
+        ///Press “I accept” to apply the changes, or close this window to leave the machine unchanged..
+        /// </summary>
+        internal static string DisclaimerText {
+            get {
+                return ResourceManager.GetString("DisclaimerText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Operating System is running as “Domain Controller”.
         ///
         ///Running OS hardening requires a non-domain environment..
@@ -186,6 +199,15 @@ namespace GaldaLia {
         internal static string RebootUnauthorizedAccessException {
             get {
                 return ResourceManager.GetString("RebootUnauthorizedAccessException", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The GARTEVO Operating System Hardening Tool has finished successfully..
+        /// </summary>
+        internal static string SuccessMessage {
+            get {
+                return ResourceManager.GetString("SuccessMessage", resourceCulture);
             }
         }
         
