@@ -21,7 +21,7 @@ namespace GaldaLia.Tests
 
         private static string Machine(string productType, string partOfDomain, string version)
         {
-            string path = Path.GetTempFileName();
+            string path = Path.Combine(TestMachine.State, Guid.NewGuid().ToString("N") + ".wmi");
             File.WriteAllLines(path, new[]
             {
                 "Win32_OperatingSystem.ProductType=" + productType,
