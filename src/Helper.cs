@@ -47,8 +47,10 @@ namespace GaldaLia
         public static bool CheckFirewallStatus(bool runUnattendedMode)
         {
             bool enabled = true;
+            string serviceStart;
+            ReadRegistry(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\MpsSvc", "Start", out serviceStart);
             // Start = 4 is a disabled service.
-            if (Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\MpsSvc", "Start", null)) == "4")
+            if (serviceStart == "4")
             {
                 WarnFirewall(Resource.FirewallNotEnabledMessage, runUnattendedMode);
                 return false;
@@ -73,7 +75,9 @@ namespace GaldaLia
 
         private static bool IsProfileOff(string profile)
         {
-            return Convert.ToString(Registry.GetValue(FirewallPolicyKey + @"\" + profile, "EnableFirewall", null)) == "0";
+            string enableFirewall;
+            ReadRegistry(FirewallPolicyKey + @"\" + profile, "EnableFirewall", out enableFirewall);
+            return enableFirewall == "0";
         }
 
         private static void WarnFirewall(string message, bool runUnattendedMode)
