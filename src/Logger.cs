@@ -18,6 +18,11 @@ namespace GaldaLia
 
         private string _LogFile;
 
+        // Set while this thread reads LogDisabled, so the error line of a failed read is written
+        // instead of reading the value again.
+        [ThreadStatic]
+        private static bool _readingLogDisabled;
+
         public int BackupFilesSize
         {
             get
@@ -73,10 +78,15 @@ namespace GaldaLia
                 // Reset and re-read from HKLM on every get, and WriteLine does this for each line,
                 // so a value assigned through the setter is replaced on the next read. Only
                 // strings Boolean.TryParse accepts ('True' or 'False', any case) take effect;
-                // anything else leaves logging on.
+                // anything else leaves logging on, and so does a failed read.
                 _isLogDisabled = false;
+                if (_readingLogDisabled)
+                {
+                    return false;
+                }
                 try
                 {
+                    _readingLogDisabled = true;
                     string subKey = @"SOFTWARE\Security Systems\Platform\ITSec";
                     string valueName = "LogDisabled";
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
@@ -94,6 +104,10 @@ namespace GaldaLia
                 catch (Exception ex)
                 {
                     WriteError("Disable Log Error : {0}", ex.Message);
+                }
+                finally
+                {
+                    _readingLogDisabled = false;
                 }
                 return _isLogDisabled;
             }
@@ -113,6 +127,7 @@ namespace GaldaLia
         private int _NBBackupFiles = 10;
         private bool _WriteDateTime = true;
         private readonly object _lockThis = new object();
+        private static readonly object _instanceLock = new object();
 
 
         [DllImport("kernel32")]
@@ -120,8 +135,8 @@ namespace GaldaLia
 
         public static Logger Instance
         {
-            // Created on first access, without locking.
-            get { return _Instance ?? (_Instance = new Logger()); }
+            // Created on first access, under a lock so that threads share one logger.
+            get { lock (_instanceLock) { return _Instance ?? (_Instance = new Logger()); } }
         }
 
         private Logger()
@@ -172,8 +187,8 @@ namespace GaldaLia
         {
             FileInfo fileInfo = new FileInfo(Environment.GetCommandLineArgs()[0]);
             // For example, an executable named 'GaldaLia.exe' gives
-            // LoggingRoot\GaldaLia\GaldaLia.log.
-            string folderName = fileInfo.Name.Substring(0, fileInfo.Name.LastIndexOf('.'));
+            // LoggingRoot\GaldaLia\GaldaLia.log; a name without extension is taken whole.
+            string folderName = Path.GetFileNameWithoutExtension(fileInfo.Name);
 
             return InitLogFileName(folderName, folderName);
         }

@@ -77,5 +77,45 @@ namespace GaldaLia.Tests
                 Logger.Instance.BackupFilesSize = 512000;
             }
         }
+
+        [Fact]
+        public void ProgramStartedWithoutExtensionByAUserDeniedTheLogSwitchLogsTheDenialAndRunsOn()
+        {
+            // Started as "GaldaLiaNoExtension" by nobody, who may not read the ITSec key (Mono
+            // keeps key folders in lower case), on a domain controller, which ends the run early.
+            string dir = Path.Combine(TestMachine.State, "noextension");
+            string itsec = Path.Combine(dir, "registry", "LocalMachine", "software", "security systems", "platform", "itsec");
+            Directory.CreateDirectory(itsec);
+            File.WriteAllText(Path.Combine(itsec, "values.xml"), "<values/>");
+            string exe = Path.Combine(dir, "GaldaLiaNoExtension");
+            File.Copy(typeof(Program).Assembly.Location, exe);
+            File.Copy(typeof(Program).Assembly.Location + ".config", exe + ".config");
+            File.WriteAllText(Path.Combine(dir, "dc.wmi"), "Win32_OperatingSystem.ProductType=2");
+            string logDir = Path.Combine(Declarations.GartevoLogPath.Replace('\\', '/'), "GaldaLiaNoExtension");
+            Directory.CreateDirectory(logDir);
+            Process.Start("chmod", String.Format("000 \"{0}\"", Path.Combine(itsec, "values.xml"))).WaitForExit();
+            Process.Start("chmod", String.Format("777 \"{0}\"", logDir)).WaitForExit();
+            var start = new ProcessStartInfo("setpriv", String.Format("--reuid=65534 --regid=65534 --clear-groups xvfb-run -a mono \"{0}\" /RunUnattendedAndAcceptDisclaimer", exe))
+            {
+                UseShellExecute = false
+            };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
+            start.EnvironmentVariables["GALDALIA_WMI_FILE"] = Path.Combine(dir, "dc.wmi");
+            try
+            {
+                using (var child = Process.Start(start))
+                {
+                    Assert.True(child.WaitForExit(120000));
+                    Assert.Equal(100, child.ExitCode);
+                }
+                string log = File.ReadAllText(Path.Combine(logDir, "GaldaLiaNoExtension.log"));
+                Assert.Contains("ERROR Disable Log Error : ", log);
+                Assert.Contains("ERROR GaldaLia.ErrorCode: 100", log);
+            }
+            finally
+            {
+                Directory.Delete(logDir, true);
+            }
+        }
     }
 }
