@@ -517,30 +517,45 @@ namespace GaldaLia
 
                 object result = null;
 
+                // Exceptions of the background thread are propagated to this thread
+                Exception exception = null;
+
                 // Start a background thread (with STA for OpenLocalMachineGPO())
                 var thread = new Thread(() =>
                 {
-                    var gpo = new ComputerGroupPolicyObject();
-                    using (RegistryKey root = gpo.GetRootRegistryKey(section))
+                    try
                     {
-                        // The subkey is opened writable even though this method only reads. A
-                        // missing key gives null and does not throw.
-                        using (RegistryKey subKey = root.OpenSubKey(key, true))
+                        var gpo = new ComputerGroupPolicyObject();
+                        using (RegistryKey root = gpo.GetRootRegistryKey(section))
                         {
-                            if (subKey == null)
+                            // The subkey is opened writable even though this method only reads. A
+                            // missing key gives null and does not throw.
+                            using (RegistryKey subKey = root.OpenSubKey(key, true))
                             {
-                                result = null;
-                                return;
-                            }
+                                if (subKey == null)
+                                {
+                                    result = null;
+                                    return;
+                                }
 
-                            result = subKey.GetValue(value);
+                                result = subKey.GetValue(value);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        exception = ex;
                     }
                 });
 
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 thread.Join();
+
+                if (exception != null)
+                {
+                    throw exception;
+                }
 
                 return result;
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using Xunit;
@@ -21,6 +22,13 @@ namespace GaldaLia.Tests
                 RegistryValueKind.DWord, "Enumerate administrator accounts on elevation", "Disabled");
             Assert.Contains("'Enumerate administrator accounts on elevation' set to 'Disabled', Error:", Assert.Single(Program.failedActions));
             Assert.Equal(new[] { 14 }, progress);
+        }
+
+        [Fact]
+        public void ReadingASettingWithoutAGroupPolicyObjectThrowsToTheCaller()
+        {
+            Assert.ThrowsAny<Exception>(() => LGPOAdministrativeTemplates.ComputerGroupPolicyObject.GetPolicySetting(
+                @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Policies\CredUI!EnumerateAdministrators"));
         }
     }
 }
