@@ -93,9 +93,9 @@ namespace GaldaLia
                     nextline = process.StandardOutput.ReadLine();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Logger.Instance.WriteError("GaldaLia.CProcessCaller.MonitorStandardOutput: {0}", ex.Message);
             }
         }
             
@@ -176,9 +176,10 @@ namespace GaldaLia
             }
             else
             {
-                // On timeout the process is killed and an exception is thrown instead of returning
-                // an exit code, and the handle is not closed here.
+                // On timeout the process is killed, its handle closed, and an exception is thrown
+                // instead of returning an exit code.
                 process.Kill();
+                process.Close();
                 throw new Exception(String.Format("Process killed {0} {1}", startInfo.FileName, startInfo.Arguments));
             }
 
