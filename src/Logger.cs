@@ -274,9 +274,9 @@ namespace GaldaLia
                         {
                             // The thread id is written in hex. The timestamp has no year:
                             // day.month hours:minutes:seconds,milliseconds.
-                            string format1 = GetCurrentThreadId().ToString("x");
+                            string threadId = GetCurrentThreadId().ToString("x");
                             streamWriter.WriteLine("{0} [{1}] | {2}",
-                                timeNow.ToString("dd.MM HH:mm:ss,fff"), format1, lineBody);
+                                timeNow.ToString("dd.MM HH:mm:ss,fff"), threadId, lineBody);
                         }
                         else
                         {
