@@ -206,7 +206,7 @@ namespace GaldaLia
             {
                 // OperatingSystemSKU is a uint32 in WMI, hence the unboxing cast; with no row the
                 // result stays 0.
-                oSType = (UInt32)((ManagementObject)queryObj)["OperatingSystemSKU"];
+                oSType = (UInt32)queryObj["OperatingSystemSKU"];
             }
             
             return oSType;
