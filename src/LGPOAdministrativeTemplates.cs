@@ -26,7 +26,7 @@ namespace GaldaLia
 
         public void SetAdministrativeTemplatesAndLog(string registryHive, string registryKey, string valueToSet, RegistryValueKind valueKind, string PolicyDescription, string PolicyValueDescription)
         {
-            string tmpStr = String.Format("Local Group Policy -> Computer Configuration -> Administrative Templates:");
+            string tmpStr = "Local Group Policy -> Computer Configuration -> Administrative Templates:";
             string stateBeforeChange = string.Empty;
             try
             {

@@ -45,7 +45,7 @@ namespace GaldaLia
         /// </summary>
         public void SetRegistryPoliciesAndLog(string registryHive, string registryKey, string valueToSet, RegistryValueKind valueKind, string PolicyDescription, string PolicyValueDescription)
         {
-            string localGroupPolicyGroup = String.Format("Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> Security Options:");
+            string localGroupPolicyGroup = "Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> Security Options:";
 
             string registryValueToSetBeforeChange = String.Empty;
 

@@ -130,7 +130,7 @@ namespace GaldaLia
         /// </summary>
         public void SetSecurityPoliciesWithSeceditAndLog()
         {
-            string localGroupPolicyGroup = String.Format("Local Group Policy -> Windows Settings -> Security Settings -> Account Policies -> Password Policy:");
+            string localGroupPolicyGroup = "Local Group Policy -> Windows Settings -> Security Settings -> Account Policies -> Password Policy:";
 
             string pathToLogFile = $"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\\Ixdalin\\VMS\\Log\\secpol.configure.log";
 

@@ -146,7 +146,7 @@ namespace GaldaLia
         public void SetUserRightsWithSeceditAndLog(string PolicyName, string PolicyValue, string PolicyDescription, string PolicyValueDescription)
         {
             // Only used in the failure message below.
-            string ActionSubsection = string.Format("Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> User Rights Assignment:");
+            string ActionSubsection = "Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> User Rights Assignment:";
             string PolicyValueBeforeChange = string.Empty;
 
             Logger.Instance.WriteNormal(
