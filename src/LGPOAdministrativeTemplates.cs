@@ -26,7 +26,7 @@ namespace GaldaLia
 
         public void SetAdministrativeTemplatesAndLog(string registryHive, string registryKey, string valueToSet, RegistryValueKind valueKind, string PolicyDescription, string PolicyValueDescription)
         {
-            string tmpStr = "Local Group Policy -> Computer Configuration -> Administrative Templates:";
+            string localGroupPolicyGroup = "Local Group Policy -> Computer Configuration -> Administrative Templates:";
             string stateBeforeChange = string.Empty;
             try
             {
@@ -41,9 +41,9 @@ namespace GaldaLia
             {
                 // Failures are collected instead of rethrown, so one failed setting does not stop
                 // the remaining ones.
-                string failedActionsMessage = String.Format("{0}"+Environment.NewLine+"  {1}, Error: '{2}'", tmpStr, String.Format("'{0}' set to '{1}'", PolicyDescription, PolicyValueDescription), exception.Message);
+                string failedActionsMessage = String.Format("{0}"+Environment.NewLine+"  {1}, Error: '{2}'", localGroupPolicyGroup, String.Format("'{0}' set to '{1}'", PolicyDescription, PolicyValueDescription), exception.Message);
                 Program.failedActions.Add(failedActionsMessage);
-                Logger.Instance.WriteError("{0}"+Environment.NewLine+"  {1}, Error: '{2}'", tmpStr, String.Format("'{0}' - '{1}' set to '{2}' - '{3}'", registryKey, PolicyDescription, valueToSet, PolicyValueDescription), exception.Message);
+                Logger.Instance.WriteError("{0}"+Environment.NewLine+"  {1}, Error: '{2}'", localGroupPolicyGroup, String.Format("'{0}' - '{1}' set to '{2}' - '{3}'", registryKey, PolicyDescription, valueToSet, PolicyValueDescription), exception.Message);
             }
 
             // The step count goes up on success and on failure alike, so progress still reaches
