@@ -65,7 +65,7 @@ namespace GaldaLia
 
 
                 Logger.Instance.WriteNormal("GaldaLia.LGPORegistryPolicies.SetRegistryPoliciesAndLog is now '{0}!{1} = {2}' (before change: '{3}')", registryHive, registryKey, valueToSet, registryValueToSetBeforeChange);
-                Logger.Instance.WriteNormal($"");
+                Logger.Instance.WriteNormal("");
             }
             catch (Exception ex)
             {
@@ -90,10 +90,10 @@ namespace GaldaLia
         /// </summary>
         public void SetRegistryPolicies()
         {
-            Logger.Instance.WriteNormal($"");
-            Logger.Instance.WriteNormal($"=========================");
-            Logger.Instance.WriteNormal($"'Apply Registry Policies'");
-            Logger.Instance.WriteNormal($"=========================");
+            Logger.Instance.WriteNormal("");
+            Logger.Instance.WriteNormal("=========================");
+            Logger.Instance.WriteNormal("'Apply Registry Policies'");
+            Logger.Instance.WriteNormal("=========================");
 
             Logger.Instance.WriteNormal("Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> Security Options");
             Logger.Instance.WriteNormal("Set 'User Account Control: Admin Approval Mode for the built-in Administrator account' to -> 'Enabled'");
@@ -115,7 +115,7 @@ namespace GaldaLia
             Logger.Instance.WriteNormal("Set 'User Account Control: Virtualize file and registry write failures to peruser locations' to -> 'Enabled'");
             SetRegistryPoliciesAndLog(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", @"EnableVirtualization", @"1", RegistryValueKind.DWord, "User Account Control: Virtualize file and registry write failures to peruser locations", "Enabled");
 
-            Logger.Instance.WriteNormal($"");
+            Logger.Instance.WriteNormal("");
             Logger.Instance.WriteNormal("Local Group Policy -> Computer Configuration -> Windows Settings -> Security Settings -> Local Policies -> Security Options");
             Logger.Instance.WriteNormal("Set 'Devices: Allow undock without having to log on' to -> 'Disabled'");
             SetRegistryPoliciesAndLog(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", @"undockwithoutlogon", @"0", RegistryValueKind.DWord, "Devices: Allow undock without having to log on", "Disabled");

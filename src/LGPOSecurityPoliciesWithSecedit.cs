@@ -247,10 +247,10 @@ namespace GaldaLia
 
         public void SetSecurityPoliciesWithSecedit()
         {
-            Logger.Instance.WriteNormal($"");
-            Logger.Instance.WriteNormal($"======================================");
-            Logger.Instance.WriteNormal($"'Secedit.exe: Apply Security Policies'");
-            Logger.Instance.WriteNormal($"======================================");
+            Logger.Instance.WriteNormal("");
+            Logger.Instance.WriteNormal("======================================");
+            Logger.Instance.WriteNormal("'Secedit.exe: Apply Security Policies'");
+            Logger.Instance.WriteNormal("======================================");
 
             Logger.Instance.WriteNormal("Local Group Policy -> Windows Settings -> Security Settings -> Account Policies -> Password Policy");
             SetSecurityPoliciesWithSeceditAndLog();
