@@ -25,7 +25,7 @@ namespace GaldaLia {
 			var runUnattendedMode = (args.Length == 1) && (args[0].Equals("/" + UnattendedArgument, StringComparison.InvariantCultureIgnoreCase) || args[0].Equals("-" + UnattendedArgument, StringComparison.InvariantCultureIgnoreCase) || args[0].Equals("--" + UnattendedArgument, StringComparison.InvariantCultureIgnoreCase));
 			var tVersion = Assembly.GetExecutingAssembly().GetName().Version;
 			Logger.Instance.WriteNormal("=====================================================");
-			Logger.Instance.WriteNormal(String.Format("GARTEVO Operating System Hardening Tool, Version {0}", tVersion));
+			Logger.Instance.WriteNormal("GARTEVO Operating System Hardening Tool, Version {0}", tVersion);
 			Logger.Instance.WriteNormal("=====================================================");
 			if (runUnattendedMode) {
 				Logger.Instance.WriteNormal("GaldaLia.Main: {0} - Disclaimer was accepted implicitly by the user",
@@ -47,7 +47,7 @@ namespace GaldaLia {
 				if (!runUnattendedMode) {
 					Helper.ShowMessage(Resource.DomainControllerMessage, MessageBoxIcon.Error, MessageBoxButtons.OK);
 				} else {
-					Logger.Instance.WriteError(String.Format("GaldaLia.Main: Helper.GetOSProductType() = {0}", Resource.DomainControllerMessage));
+					Logger.Instance.WriteError("GaldaLia.Main: Helper.GetOSProductType() = {0}", Resource.DomainControllerMessage);
 					Logger.Instance.WriteNormal("{0}", unattendedString);
 				}
 				// Exit codes: 100 for a domain controller, 200 for a domain member, 300 for an
@@ -65,7 +65,7 @@ namespace GaldaLia {
 					if (!runUnattendedMode) {
 						Helper.ShowMessage(Resource.DomainJoinedMessage, MessageBoxIcon.Error, MessageBoxButtons.OK);
 					} else {
-						Logger.Instance.WriteError(String.Format("GaldaLia.Main: Helper.CheckDomainJoined() = {0}", Resource.DomainJoinedMessage));
+						Logger.Instance.WriteError("GaldaLia.Main: Helper.CheckDomainJoined() = {0}", Resource.DomainJoinedMessage);
 						Logger.Instance.WriteNormal("{0}", unattendedString);
 					}
 					var retVal = 200;
@@ -135,7 +135,7 @@ namespace GaldaLia {
 						if (!runUnattendedMode) {
 							Helper.ShowMessage(Resource.WrongOSMessage, MessageBoxIcon.Error, MessageBoxButtons.OK);
 						} else {
-							Logger.Instance.WriteError(String.Format("GaldaLia.Main: Helper.CheckDomainJoined() = {0}", Resource.WrongOSMessage));
+							Logger.Instance.WriteError("GaldaLia.Main: Helper.CheckDomainJoined() = {0}", Resource.WrongOSMessage);
 							Logger.Instance.WriteNormal("{0}", unattendedString);
 						}
 						var retVal = 300;
